@@ -1,0 +1,40 @@
+using System;
+using System.Reflection;
+using System.Runtime.Serialization;
+
+namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
+{
+    public sealed class GridViewDeserializationBinder : SerializationBinder
+    {
+        private const string OldAssemblyNamespace = "Quariza.BrariVan.Application.Framework.WinForms.Controls";
+        private const string NewAssemblyNamespace = "BrariVan.Application.Framework.WinForms.Controls";
+
+        private const string OldTypeNamespace = "Quariza.BrariVan.Application.Framework.WinForms";
+        private const string NewTypeNamespace = "BrariVan.Application.Framework.WinForms";
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type returnObjType = null;
+            if (assemblyName.StartsWith(OldAssemblyNamespace))
+            {
+                Utility.Common.Logging.Log.Info("Old assembly name: " + assemblyName);
+                assemblyName = assemblyName.Replace(OldAssemblyNamespace, NewAssemblyNamespace);
+                Utility.Common.Logging.Log.Info("New assembly name: " + assemblyName);
+
+                if (typeName.StartsWith(OldTypeNamespace))
+                {
+                    Utility.Common.Logging.Log.Info("Old type name: " + typeName);
+                    typeName = typeName.Replace(OldTypeNamespace, NewTypeNamespace);
+                    Utility.Common.Logging.Log.Info("New type name: " + typeName);
+                }
+                AssemblyName assemblyExecuting = new AssemblyName();
+                assemblyExecuting.Name = NewAssemblyNamespace;
+                Assembly tmpAssembly = System.Reflection.Assembly.Load(assemblyExecuting);
+                returnObjType = tmpAssembly.GetType(String.Format("{0}", typeName), false);
+            }
+            else returnObjType = Type.GetType(typeName, false);
+
+            return returnObjType;
+        }
+    }
+}
