@@ -1,7 +1,7 @@
 using System;
 using System.Data.Common;
 using System.Data.OleDb;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Configuration;
 
 using BrariVan.Deployment.Common;

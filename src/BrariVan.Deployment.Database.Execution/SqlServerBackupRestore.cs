@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Data.Common;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -16,7 +16,7 @@ using BrariVan.Utility.Common;
 using BrariVan.Utility.Common.Logging;
 using BrariVan.Utility.Encryption;
 
-using SqlCommand = System.Data.SqlClient.SqlCommand;
+using SqlCommand = Microsoft.Data.SqlClient.SqlCommand;
 
 namespace BrariVan.Deployment.Database.Execution
 {

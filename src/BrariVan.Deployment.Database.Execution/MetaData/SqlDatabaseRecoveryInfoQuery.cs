@@ -34,7 +34,7 @@ namespace BrariVan.Deployment.Database.Execution
                 throw new System.InvalidOperationException("Invalid type specified for generic method.");
             }
 
-            Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((System.Data.SqlClient.SqlConnection)dbConnection);
+            Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((Microsoft.Data.SqlClient.SqlConnection)dbConnection);
             serverConnection.StatementTimeout = 0;
             Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(serverConnection);
             Microsoft.SqlServer.Management.Smo.Database database = server.Databases[dbConnection.Database];

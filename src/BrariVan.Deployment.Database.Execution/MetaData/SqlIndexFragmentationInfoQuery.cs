@@ -46,7 +46,7 @@ namespace BrariVan.Deployment.Database.Execution
 
             SqlIndexFragmentationInfoQuery sqlIndexFragmentationInfoQuery = (SqlIndexFragmentationInfoQuery)Query;;
 
-            Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((System.Data.SqlClient.SqlConnection)dbConnection);
+            Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((Microsoft.Data.SqlClient.SqlConnection)dbConnection);
             serverConnection.StatementTimeout = 0;
             Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(serverConnection);
             Microsoft.SqlServer.Management.Smo.Database database = server.Databases[dbConnection.Database];

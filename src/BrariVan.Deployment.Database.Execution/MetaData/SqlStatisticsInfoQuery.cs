@@ -31,7 +31,7 @@ namespace BrariVan.Deployment.Database.Execution
                 throw new System.InvalidOperationException("Invalid type specified for generic method.");
             }
 
-            Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((System.Data.SqlClient.SqlConnection)dbConnection);
+            Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((Microsoft.Data.SqlClient.SqlConnection)dbConnection);
             // Optimize index may exceed the default 30 seconds timeout, so we'll have to override it with zero (infinity)
             serverConnection.StatementTimeout = 0;
 

@@ -1,6 +1,6 @@
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 
 namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
 {

@@ -60,7 +60,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _rootDirectory = FixDirectoryName(value);
+                _rootDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -75,7 +75,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _upgradeDeploymentScriptsDirectory = FixDirectoryName(value);
+                _upgradeDeploymentScriptsDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -90,7 +90,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _cleanInstallScriptsDirectory = FixDirectoryName(value);
+                _cleanInstallScriptsDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -105,7 +105,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _parameterFilesRootDirectory = FixDirectoryName(value);
+                _parameterFilesRootDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -135,7 +135,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _backupFilesDirectory = FixDirectoryName(value);
+                _backupFilesDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -150,7 +150,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _databaseConnectionInfosDirectory = FixDirectoryName(value);
+                _databaseConnectionInfosDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -165,7 +165,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _productVersionInfosDirectory = FixDirectoryName(value);
+                _productVersionInfosDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -180,7 +180,7 @@ namespace BrariVan.Deployment.Database.Execution
             }
             set
             {
-                _sourceScriptsDirectory = FixDirectoryName(value);
+                _sourceScriptsDirectory = FileHelper.FixDirectoryName(value);
             }
         }
 
@@ -211,7 +211,7 @@ namespace BrariVan.Deployment.Database.Execution
         public string FixDirectoryName( string dirName )
         {
             string returnDirectoryName;
-            string driveEndingMarker = @"\";
+            string driveEndingMarker = Path.DirectorySeparatorChar.ToString();
             string lastcharacterInString = dirName.Substring( dirName.Length - 1 , 1 );
 
             if (lastcharacterInString == driveEndingMarker)
@@ -269,10 +269,10 @@ namespace BrariVan.Deployment.Database.Execution
             }
 
             UpgradeDeploymentScriptsDirectory = upgradeDeploymentScriptsDirectory;
-            CleanInstallScriptsDirectory = this.DirectoryAppendDirectory(RootDirectory, "CleanInstallScripts\\");
-            ParameterFilesRootDirectory = this.DirectoryAppendDirectory(RootDirectory, "ParameterFiles\\");
-            BackupFilesDirectory = this.DirectoryAppendDirectory(ParameterFilesRootDirectory, "Backup\\");
-            DatabaseConnectionInfosDirectory = this.DirectoryAppendDirectory(ParameterFilesRootDirectory, "DatabaseConnectionInfo\\");
+            CleanInstallScriptsDirectory = FileHelper.DirectoryAppend(RootDirectory, "CleanInstallScripts");
+            ParameterFilesRootDirectory = FileHelper.DirectoryAppend(RootDirectory, "ParameterFiles");
+            BackupFilesDirectory = FileHelper.DirectoryAppend(ParameterFilesRootDirectory, "Backup");
+            DatabaseConnectionInfosDirectory = FileHelper.DirectoryAppend(ParameterFilesRootDirectory, "DatabaseConnectionInfo");
 
             //OPTIONAL:
             if (productVersionInfoDirectory != string.Empty)
@@ -298,10 +298,12 @@ namespace BrariVan.Deployment.Database.Execution
 
             DirectoryInfo sourceScriptsDir = new DirectoryInfo(this.SourceScriptsDirectory);
             DirectoryInfo[] libDirs = sourceScriptsDir.GetDirectories();
+            Array.Sort(libDirs, (a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name));
             foreach (DirectoryInfo libDir in libDirs)
             {
                 Stopwatch trace = Log.TraceIn("Processing %s" + libDir.Name);
                 FileInfo[] sqlFiles = libDir.GetFiles(fileMaskExpression, SearchOption.TopDirectoryOnly);
+                Array.Sort(sqlFiles, (a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name));
                 foreach (FileInfo sqlFile in sqlFiles)
                 {
                     DeploymentCommand deploymentCommand = this.ConvertFileToDeploymentCommand(sqlFile.FullName, targetVersion);
@@ -341,6 +343,7 @@ namespace BrariVan.Deployment.Database.Execution
             List<string> returnScripts = new List<string>();
             DirectoryInfo dpLibDirInfo = new DirectoryInfo(Path.Combine(UpgradeDeploymentScriptsDirectory, dbms.ToString() + "Library"));
             FileInfo[] files = dpLibDirInfo.GetFiles("*.xml", SearchOption.TopDirectoryOnly);
+            Array.Sort(files, (a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name));
             string currentDatabaseVersionCheck = currentDatabaseVersion;
 
             Log.Debug("Checking for upgrade scripts to run...");

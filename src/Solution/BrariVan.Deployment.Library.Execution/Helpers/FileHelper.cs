@@ -12,7 +12,7 @@ namespace BrariVan.Deployment.Database.Execution
             string returnDirectoryName = dirName;
             if (dirName.Length >= 1)
             {
-                string driveEndingMarker = @"\";
+                string driveEndingMarker = System.IO.Path.DirectorySeparatorChar.ToString();
                 string lastcharacterInString = dirName.Substring(dirName.Length - 1, 1);
 
                 if (lastcharacterInString != driveEndingMarker)

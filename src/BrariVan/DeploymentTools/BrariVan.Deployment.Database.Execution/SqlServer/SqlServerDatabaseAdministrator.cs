@@ -4,7 +4,7 @@ namespace BrariVan.Deployment.Database.Execution
     using System.Collections.Generic;
     using System.Data;
     using System.Data.Common;
-    using System.Data.SqlClient;
+    using Microsoft.Data.SqlClient;
     using System.IO;
     using System.Reflection;
     using System.Text;
@@ -16,7 +16,8 @@ namespace BrariVan.Deployment.Database.Execution
     using BrariVan.Deployment.Database.BOM;
     using BrariVan.Utility.Common.Logging;
 
-    using SqlCommand = System.Data.SqlClient.SqlCommand;
+    using SqlCommand = Microsoft.Data.SqlClient.SqlCommand;
+    using Index = Microsoft.SqlServer.Management.Smo.Index;
 
     /// <summary>
     /// explicitly define SQLServer administrative functionality
