@@ -36,18 +36,20 @@ namespace BrariVan.Deployment.Database.Execution.Tests
         {
             WriteFile("src/B/02_second.sql", "use otherdb\nGO\nUPDATE T SET A = 2\n");
             WriteFile("src/B/01_first.sql", "CREATE TABLE T (A int)\nGO\n\nINSERT INTO T VALUES (1)\ngo\n");
-            WriteFile("src/A/only.sql", "-- PACKAGE ONLY IF CURRENT\nDROP TABLE T\n");
+            WriteFile("src/A/current.sql", "-- PACKAGE ONLY IF CURRENT\nDROP TABLE T\n");
             WriteFile("src/A/skipped.txt", "DROP TABLE T\n");
+            WriteFile("src/A/first.sql", "CREATE TABLE S (A int)\n");
             var library = new DeploymentLibrary(Path.Combine(_root, "lib"), Path.Combine(_root, "src"), string.Empty, TargetDBMS.SqlServer);
 
             UpgradeDeploymentScript script = library.ConvertSqlFilesToUpgradeScript(Version(8, 3));
 
-            Assert.Equal(2, script.DeploymentCommands.Count);
-            DeploymentCommand first = script.DeploymentCommands[0];
+            Assert.Equal(3, script.DeploymentCommands.Count);
+            Assert.EndsWith("first.sql", script.DeploymentCommands[0].BeginCommentBody);
+            DeploymentCommand first = script.DeploymentCommands[1];
             Assert.Null(first.ExecuteInAlternateDatabaseName);
             Assert.Equal(new[] { "CREATE TABLE T (A int)", "INSERT INTO T VALUES (1)" }, first.SqlCommands.Select(c => c.CommandText.Trim()));
             Assert.EndsWith("01_first.sql", first.BeginCommentBody);
-            DeploymentCommand second = script.DeploymentCommands[1];
+            DeploymentCommand second = script.DeploymentCommands[2];
             Assert.Equal("otherdb", second.ExecuteInAlternateDatabaseName);
             Assert.Equal("UPDATE T SET A = 2", Assert.Single(second.SqlCommands).CommandText.Trim());
         }
