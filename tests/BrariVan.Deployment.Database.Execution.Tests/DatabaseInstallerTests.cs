@@ -12,30 +12,15 @@ using Xunit;
 namespace BrariVan.Deployment.Database.Execution.Tests
 {
     [Collection("Database")]
-    public class DatabaseInstallerTests : IDisposable
+    public class DatabaseInstallerTests : TempFolderTest
     {
         private const string StafTable = "CREATE TABLE STAF (ID int IDENTITY(1,1) NOT NULL, NAME varchar(50), LOGIN varchar(50), PASSWORD varchar(255), LICENSE_TYPE_ID int, SECPOLICYID int, PO_OVERDUE int, WO_OVERDUE int, PASSREQ int, CONSTRAINT STAF_XPK PRIMARY KEY CLUSTERED (ID ASC))";
 
         private readonly StandIn _standIn;
 
-        private readonly string _root = Directory.CreateTempSubdirectory("installer").FullName;
-
         public DatabaseInstallerTests(StandIn standIn)
         {
             _standIn = standIn;
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_root, true);
-        }
-
-        private string WriteFile(string relativeName, string text)
-        {
-            string fileName = Path.Combine(_root, relativeName);
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-            File.WriteAllText(fileName, text);
-            return fileName;
         }
 
         private static UpgradeDeploymentScript Script(ProductVersionInfo initialVersion, ProductVersionInfo goalVersion, string sql)

@@ -9,23 +9,8 @@ using Xunit;
 
 namespace BrariVan.Deployment.Database.Execution.Tests
 {
-    public class DeploymentLibraryTests : IDisposable
+    public class DeploymentLibraryTests : TempFolderTest
     {
-        private readonly string _root = Directory.CreateTempSubdirectory("deploymentlibrary").FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(_root, true);
-        }
-
-        private string WriteFile(string relativeName, string text)
-        {
-            string fileName = Path.Combine(_root, relativeName);
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-            File.WriteAllText(fileName, text);
-            return fileName;
-        }
-
         private static ProductVersionInfo Version(int major, int build)
         {
             return new ProductVersionInfo(major, 0, 0, build, "BrariVan!", "Test", ReleaseType.Release, 0);
