@@ -76,7 +76,7 @@ namespace BrariVan.Deployment.Database.BOM
         /// <returns>Less than 0 when this version is lower, 0 when equal, more than 0 when higher.</returns>
         public int CompareTo(ProductVersionInfo other)
         {
-            return string.CompareOrdinal(VersionNameSortString, other.VersionNameSortString);
+            return new Version(MajorNumber, MinorNumber, RevisionNumber, BuildNumber).CompareTo(new Version(other.MajorNumber, other.MinorNumber, other.RevisionNumber, other.BuildNumber));
         }
 
         /// <summary>

@@ -107,7 +107,7 @@ namespace BrariVan.Deployment.Database.Execution
         public DbConnection GetOpenDbConnection(DatabaseConnectionInfo databaseConnectionInfo)
         {
             InitConnectionStrings(databaseConnectionInfo);
-            DbConnection dbConnection;
+            DbConnection dbConnection = null;
 
             try
             {
@@ -122,6 +122,7 @@ namespace BrariVan.Deployment.Database.Execution
             {
                 string message = string.Format("Cannot Connect to the Database: Provider='{0}', Connection String='{1}'", _databaseProviderName, _connectionStringWithoutPassword);
                 Log.Error(exc, message);
+                dbConnection?.Dispose();
                 throw new DeploymentException(exc, DeploymentErrorCode.DatabaseConnectionError, _databaseProviderName, _connectionStringWithoutPassword);
 
             }
@@ -146,7 +147,7 @@ namespace BrariVan.Deployment.Database.Execution
 
             try
             {
-                OleDbFactory dbProviderFactory = (DbProviderFactories.GetFactory(_oleProviderName) as OleDbFactory);
+                OleDbFactory dbProviderFactory = OleDbFactory.Instance;
                 dbConnection = dbProviderFactory.CreateConnection() as OleDbConnection;
                 dbConnection.ConnectionString = _oleConnectionString;
 

@@ -80,7 +80,7 @@ namespace BrariVan.Deployment.Database.Execution
                 _dbConnection.ChangeDatabase(deploymentCommand.ExecuteInAlternateDatabaseName ?? _schemaConnectionInfo.DatabaseName);
                 foreach (SqlCommand sqlCommand in deploymentCommand.SqlCommands)
                 {
-                    DbCommand command = _dbConnection.CreateCommand();
+                    using DbCommand command = _dbConnection.CreateCommand();
                     command.CommandText = ReplaceRuntimeParameters(sqlCommand.CommandText);
                     command.CommandTimeout = timeout;
                     statistics.ExecutedCount++;

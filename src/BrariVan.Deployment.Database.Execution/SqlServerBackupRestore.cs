@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using System.Data.Common;
@@ -134,7 +135,6 @@ namespace BrariVan.Deployment.Database.Execution
         protected override void BackupCore(DeploymentValues deploymentValues, DatabaseBackupOption databaseBackupOption, BackupSet backupSet)
         {
             Microsoft.SqlServer.Management.Smo.RecoveryModel recoveryModel;
-            DbConnection databaseConnection;
             ServerConnection serverConnection;
             string databaseBackupFileName;
             string destinationFile;
@@ -142,7 +142,7 @@ namespace BrariVan.Deployment.Database.Execution
             bool databaseBackupOptionIsFull;
             Server server;
 
-            databaseConnection = GetOpenDbConnection();
+            using DbConnection databaseConnection = GetOpenDbConnection();
             serverConnection = GetServerConnection(databaseConnection);
             server = new Server(serverConnection);
 
@@ -190,7 +190,6 @@ namespace BrariVan.Deployment.Database.Execution
         /// </summary>
         protected override void RestoreCore(DeploymentValues deploymentValues, BackupSet backupSet)
         {
-            DbConnection databaseConnection;
             ServerConnection serverConnection;
             string databaseName;
             string localBackupFileName;
@@ -208,7 +207,7 @@ namespace BrariVan.Deployment.Database.Execution
 
             DatabaseConnectionInfo.DatabaseName = SqlServerDatabaseAdministrator.MasterDatabaseName;
 
-            databaseConnection = GetOpenDbConnection();
+            using DbConnection databaseConnection = GetOpenDbConnection();
             serverConnection = GetServerConnection(databaseConnection);
             server = new Server(serverConnection);
 
@@ -712,7 +711,7 @@ namespace BrariVan.Deployment.Database.Execution
                 string extension = Path.GetExtension(originalPath);
                 int fileId = 0;
 
-                // Used to ensure that there is not an existing file.  This would be the case in the restore to the same server as the backup.
+                // Used to ensure that there is not an existing file, nor one already taken by an earlier file of this restore.  An existing file would be the case in the restore to the same server as the backup.
 
                 do
                 {
@@ -746,7 +745,8 @@ namespace BrariVan.Deployment.Database.Execution
 
                     //Increment file id counter
                     fileId++;
-                } while (FileExistsOnSqlServer(new FileInfo(fileName), server, connection));
+                } while (FileExistsOnSqlServer(new FileInfo(fileName), server, connection)
+                         || restore.RelocateFiles.Cast<RelocateFile>().Any(relocateFile => relocateFile.PhysicalFileName == fileName));
 
                 restore.RelocateFiles.Add(new RelocateFile(originalFileName, fileName));
             }
@@ -976,7 +976,7 @@ namespace BrariVan.Deployment.Database.Execution
             DbConnection connection = GetOpenDbConnection();
             DbCommand dbCommand = connection.CreateCommand();
             dbCommand.CommandText = sqlStatement;
-            return dbCommand.ExecuteReader();
+            return dbCommand.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         private Version GetSqlServerVersion()
@@ -984,6 +984,7 @@ namespace BrariVan.Deployment.Database.Execution
             DbConnection connection = GetOpenDbConnection();
 
             string sqlVersion = connection.ServerVersion;
+            connection.Close();
 
             string[] sqlServerVersionStrings = sqlVersion.Split('.');
 

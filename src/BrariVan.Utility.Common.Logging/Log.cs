@@ -106,7 +106,7 @@ namespace BrariVan.Utility.Common.Logging
         public static void TraceOut(Stopwatch stopwatch, string format, params object[] args)
         {
             stopwatch.Stop();
-            Write("TRACE", null, null, Format(format, args) + " ({0} ms)", stopwatch.ElapsedMilliseconds);
+            Write("TRACE", null, null, "{0} ({1} ms)", Format(format, args), stopwatch.ElapsedMilliseconds);
         }
 
         private static string Format(string format, object[] args)

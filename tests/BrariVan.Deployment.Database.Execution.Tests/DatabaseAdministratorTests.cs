@@ -51,18 +51,23 @@ namespace BrariVan.Deployment.Database.Execution.Tests
 
             Assert.Equal("06.0.000.0000", version.VersionNameSortString);
             Assert.Equal(1, Count(connectionInfo, "select count(*) from DatabaseDeploymentLog where ReleaseMajorNumber = 6"));
+
+            // The Violet 7 column without the Kechapi procedure is the release between Jaboticaba and Kechapi.
+            DatabaseConnectionInfo violet = _standIn.NewDatabase("CREATE TABLE TASKS (ID int, AGENTLEVELREQ int)");
+            Assert.Equal("07.0.018.0015", Administrator(violet).ReadProductVersionInfo(false).VersionNameSortString);
         }
 
         [Fact]
         public void WrittenVersionIsReadBackAndMakesTheLogWhenMissing()
         {
             DatabaseConnectionInfo connectionInfo = _standIn.NewDatabase();
-            var written = new ProductVersionInfo(8, 1, 2, 3, "BrariVan!", "Bamboo", ReleaseType.Patch, 2);
+            var written = new ProductVersionInfo(8, 9, 2, 3, "BrariVan!", "Bamboo", ReleaseType.Patch, 2);
 
             Administrator(connectionInfo).WriteProductVersionInfo(written, "<log/>");
             ProductVersionInfo read = Administrator(connectionInfo).ReadProductVersionInfo(false);
 
             Assert.Equal(0, read.CompareTo(written));
+            Assert.True(read.CompareTo(new ProductVersionInfo(8, 10, 0, 0, "BrariVan!", "Later", ReleaseType.Release, 0)) < 0);
             Assert.Equal("Bamboo", read.ReleaseName);
             Assert.Equal(ReleaseType.Patch, read.ReleaseType);
         }

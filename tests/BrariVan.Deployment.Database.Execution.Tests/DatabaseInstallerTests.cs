@@ -151,8 +151,10 @@ namespace BrariVan.Deployment.Database.Execution.Tests
                 "INSERT INTO STAF (NAME, LOGIN) VALUES ('Somebody', 'Somebody')",
                 "INSERT INTO STAF (NAME, LOGIN) VALUES ('Administrator', 'Administrator')",
                 "CREATE TABLE PolicyComponent (POLICYCOMPONENTID int NOT NULL PRIMARY KEY, PolicyComponentTypeId int)",
+                "INSERT INTO PolicyComponent VALUES (5, 5)",
                 "INSERT INTO PolicyComponent VALUES (10, 5)",
                 "CREATE TABLE PolicyComponentProperty (PolicyComponentPropertyId int NOT NULL PRIMARY KEY, PolicyComponentId int, PropertyName varchar(100), StringValue varchar(255))",
+                "INSERT INTO PolicyComponentProperty VALUES (50, 5, 'Subject', 'Not the default policy')",
                 "CREATE TABLE TI_IdGenerator (TableName varchar(100), NextIdValue int)",
                 "INSERT INTO TI_IdGenerator VALUES ('PolicyComponentProperty.PolicyComponentPropertyId', 100)");
             const string technician = "select StringValue from PolicyComponentProperty where PolicyComponentPropertyId = 101 and PolicyComponentId = 10 and PropertyName = 'AssignedTechnicianId'";
@@ -163,7 +165,7 @@ namespace BrariVan.Deployment.Database.Execution.Tests
             _standIn.Execute(connectionInfo.DatabaseName, "UPDATE PolicyComponentProperty SET StringValue = '1'");
             Assert.Equal(0, Run(connectionInfo, "/Command=MigrateDefaultErmTechnician", "/DefaultErmTechnician=Administrator"));
             Assert.Equal("2", _standIn.Scalar(connectionInfo.DatabaseName, technician));
-            Assert.Equal(1, _standIn.Scalar(connectionInfo.DatabaseName, "select count(*) from PolicyComponentProperty"));
+            Assert.Equal(2, _standIn.Scalar(connectionInfo.DatabaseName, "select count(*) from PolicyComponentProperty"));
         }
 
         [Fact]

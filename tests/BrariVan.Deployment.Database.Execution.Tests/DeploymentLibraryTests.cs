@@ -71,6 +71,8 @@ namespace BrariVan.Deployment.Database.Execution.Tests
                 var script = new UpgradeDeploymentScript { InitialVersion = Version(7, from), GoalVersion = Version(7, to) };
                 library.WriteUpgradeScript(script, Path.Combine(folder, string.Format("{0}.xml", from)));
             }
+            // Reaches the target from another version and sorts first.
+            library.WriteUpgradeScript(new UpgradeDeploymentScript { InitialVersion = Version(7, 1), GoalVersion = Version(7, 4) }, Path.Combine(folder, "0.xml"));
 
             var scripts = library.DetermineUpgradeScriptsToRun("07.0.000.0002", "07.0.000.0004", TargetDBMS.SqlServer);
 

@@ -38,18 +38,20 @@ namespace BrariVan.Deployment.Database.Execution.Tests
             Assert.Equal(0, administrator.ReadProductVersionInfo(false).CompareTo(version));
         }
 
+        private static string Layout(ArrayList conditions)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, conditions);
+                return StringUtility.CompressText("<layout><property name='UserFormatConditions'>~Xtra#Base64" + Convert.ToBase64String(stream.ToArray()) + "</property></layout>");
+            }
+        }
+
         [Fact]
         public void UpdateGridViewsRewritesLayoutsAndFailsOnABadOne()
         {
             var conditions = new ArrayList { "[Priority] > 2", 7 };
-            string encoded;
-            using (var stream = new MemoryStream())
-            {
-                new BinaryFormatter().Serialize(stream, conditions);
-                encoded = Convert.ToBase64String(stream.ToArray());
-            }
-
-            string layout = StringUtility.CompressText("<layout><property name='UserFormatConditions'>~Xtra#Base64" + encoded + "</property></layout>");
+            string layout = Layout(conditions);
             DatabaseConnectionInfo connectionInfo = _standIn.NewDatabase(
                 "CREATE TABLE GridView (GridViewId int NOT NULL PRIMARY KEY, StaffId int, RenderType varchar(20), Layout text)",
                 "INSERT INTO GridView VALUES (1, 5, 'Grid', '" + layout + "')",
@@ -72,6 +74,13 @@ namespace BrariVan.Deployment.Database.Execution.Tests
 
             _standIn.Execute(connectionInfo.DatabaseName, "INSERT INTO GridView VALUES (3, 5, NULL, 'not a layout')");
             Assert.Throws<DatabaseDirectiveException>(() => directive.Execute());
+
+            // Format conditions that name a type outside the grid's namespace and the core library are not read.
+            string outside = Layout(new ArrayList { new System.Collections.Specialized.StringCollection { "[Priority] > 2" } });
+            _standIn.Execute(connectionInfo.DatabaseName, "UPDATE GridView SET Layout = '" + outside + "' WHERE GridViewId = 1");
+            _standIn.Execute(connectionInfo.DatabaseName, "DELETE FROM GridView WHERE GridViewId = 3");
+            Assert.Throws<DatabaseDirectiveException>(() => directive.Execute());
+            Assert.Equal(outside, _standIn.Scalar(connectionInfo.DatabaseName, "select Layout from GridView where GridViewId = 1"));
         }
     }
 }

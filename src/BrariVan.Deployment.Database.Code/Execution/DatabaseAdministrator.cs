@@ -390,7 +390,7 @@ namespace BrariVan.Deployment.Database.Execution
             bool agentLevelReqExists = CheckColumnExistence("TASKS", "AGENTLEVELREQ");
             if (agentLevelReqExists)
             {
-                rVal = BrariVanVersion_Kechapi;
+                rVal = BrariVanVersion_Akee;
                 return rVal;
             }
 
@@ -862,6 +862,9 @@ namespace BrariVan.Deployment.Database.Execution
 
                         break;
                     }
+                }
+                if (!needToAddDefaultERMTechsinceNoValueExistInDb)
+                {
                     Log.Debug("No default policy found.  Not updating the default ERM technician.");
                     return false;
                 }

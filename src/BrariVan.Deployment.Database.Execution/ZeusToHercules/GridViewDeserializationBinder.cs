@@ -32,7 +32,11 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
                 Assembly tmpAssembly = System.Reflection.Assembly.Load(assemblyExecuting);
                 returnObjType = tmpAssembly.GetType(String.Format("{0}", typeName), false);
             }
-            else returnObjType = Type.GetType(typeName, false);
+            else returnObjType = typeof(object).Assembly.GetType(typeName, false);
+
+            // Only the types above and those of the core library are bound: a null would let the formatter bind any type.
+            if (returnObjType == null)
+                throw new SerializationException(String.Format("Type {0}, {1} is not allowed in a grid view layout.", typeName, assemblyName));
 
             return returnObjType;
         }

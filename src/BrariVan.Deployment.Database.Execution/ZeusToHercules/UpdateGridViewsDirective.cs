@@ -132,14 +132,16 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
             byte[] data = Convert.FromBase64String(originalLayoutEncodedStr);
             BinaryFormatter bf = new BinaryFormatter();
             bf.AssemblyFormat = FormatterAssemblyStyle.Simple;
+            bf.Binder = new GridViewDeserializationBinder();
             using (MemoryStream originalLayoutStream = new MemoryStream(data))
             {
                 MemoryStream originalLayoutCore = (MemoryStream)bf.Deserialize(originalLayoutStream);
 
                 if (originalLayoutCore.Length > 0)
                 {
-                    string s = Encoding.ASCII.GetString(originalLayoutCore.ToArray());
+                    string s = Encoding.UTF8.GetString(originalLayoutCore.ToArray());
                     int indexOfStart = s.IndexOf("<");
+                    string prefix = s.Substring(0, indexOfStart);
                     s = s.Remove(0, indexOfStart);
                     XmlDocument doc = new XmlDocument();
                     doc.PreserveWhitespace = true;
@@ -148,7 +150,7 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
                         doc.LoadXml(s);
                         UpdateUserFormatConditions(doc);
                         s = doc.InnerXml;
-                        Byte[] bytes = Encoding.ASCII.GetBytes(s);
+                        Byte[] bytes = Encoding.UTF8.GetBytes(prefix + s);
                         originalLayoutCore = new MemoryStream(bytes);
                         BinaryFormatter binaryformatter = new BinaryFormatter();
                         binaryformatter.AssemblyFormat = FormatterAssemblyStyle.Simple;

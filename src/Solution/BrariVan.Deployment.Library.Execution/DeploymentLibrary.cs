@@ -359,7 +359,7 @@ namespace BrariVan.Deployment.Database.Execution
                     currentDatabaseVersionCheck = upDepScript.GoalVersion.VersionNameSortString;
                 }
 
-                if (upDepScript.GoalVersion.VersionNameSortString.Equals(targetVersion))
+                if (currentDatabaseVersionCheck.Equals(targetVersion))
                 {
                     Log.Debug("   Found script that brings database to current.  Not looking for any more scripts.");
                     break;
@@ -407,7 +407,7 @@ namespace BrariVan.Deployment.Database.Execution
         /// <param name="outputFileName">The target file name</param>
         public void WriteUpgradeScript(UpgradeDeploymentScript upgradeDeploymentScript, string outputFileName)
         {
-            Stopwatch trace = Log.TraceIn("Writing the UpgradeDeploymentScript XML file: {0}");
+            Stopwatch trace = Log.TraceIn("Writing the UpgradeDeploymentScript XML file: {0}", outputFileName);
 
             try
             {

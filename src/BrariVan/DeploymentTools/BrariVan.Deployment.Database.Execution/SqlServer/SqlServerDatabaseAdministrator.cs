@@ -434,6 +434,11 @@ namespace BrariVan.Deployment.Database.Execution
                 Log.Error(ex, "Exception while trying to delete database named: " + dbName);
                 throw new DeploymentException(ex);
             }
+            finally
+            {
+                this.DatabaseConnectionInfo.DatabaseName = dbName;
+                this.DatabaseConnectionHelper.CloseConnection(conn);
+            }
         }
 
         #endregion Public Methods/Properties
