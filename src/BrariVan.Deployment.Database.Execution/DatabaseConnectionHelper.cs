@@ -143,7 +143,7 @@ namespace BrariVan.Deployment.Database.Execution
         public OleDbConnection getOpenOleDbConnection(DatabaseConnectionInfo databaseConnectionInfo)
         {
             InitConnectionStrings(databaseConnectionInfo);
-            OleDbConnection dbConnection;
+            OleDbConnection dbConnection = null;
 
             try
             {
@@ -158,6 +158,7 @@ namespace BrariVan.Deployment.Database.Execution
             {
                 string message = string.Format("Cannot Connect to the Database: Provider='{0}', Connection String='{1}'", _oleProviderName, _connectionStringWithoutPassword);
                 Log.Error(exc, message);
+                dbConnection?.Dispose();
                 throw new DeploymentException(exc, DeploymentErrorCode.DatabaseConnectionError, _oleProviderName, _connectionStringWithoutPassword);
 
             }
