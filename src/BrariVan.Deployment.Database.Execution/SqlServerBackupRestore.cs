@@ -711,7 +711,8 @@ namespace BrariVan.Deployment.Database.Execution
                 string extension = Path.GetExtension(originalPath);
                 int fileId = 0;
 
-                // Used to ensure that there is not an existing file, nor one already taken by an earlier file of this restore.  An existing file would be the case in the restore to the same server as the backup.
+                // Used to ensure that there is not an existing file.  This would be the case in the restore to the same server as the backup.
+                // Nor may the name be one already taken by an earlier file of this restore.
 
                 do
                 {
