@@ -14,15 +14,15 @@ namespace BrariVan.Deployment.Database.Execution
 
         internal override MetadataQueryExecutor GetMetadataQueryExecutor()
         {
-            return new SqlDatabaseRecoveryQueryInfoExecutor(this);
+            return new SqlDatabaseRecoveryInfoQueryExecutor(this);
         }        
     }
 
-    internal class SqlDatabaseRecoveryQueryInfoExecutor : MetadataQueryExecutor
+    internal class SqlDatabaseRecoveryInfoQueryExecutor : MetadataQueryExecutor
     {
         private const string GetDateSql = "SELECT GETDATE()";
 
-        public SqlDatabaseRecoveryQueryInfoExecutor(SqlDatabaseRecoveryInfoQuery sqlDatabaseRecoveryInfoQuery) : base(sqlDatabaseRecoveryInfoQuery)
+        public SqlDatabaseRecoveryInfoQueryExecutor(SqlDatabaseRecoveryInfoQuery sqlDatabaseRecoveryInfoQuery) : base(sqlDatabaseRecoveryInfoQuery)
         {
         }
         

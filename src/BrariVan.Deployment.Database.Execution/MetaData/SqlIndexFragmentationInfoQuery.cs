@@ -20,17 +20,17 @@ namespace BrariVan.Deployment.Database.Execution
 
         internal override MetadataQueryExecutor GetMetadataQueryExecutor()
         {
-            return new SqlIndexFragementationQueryExecutor(this);
+            return new SqlIndexFragmentationInfoQueryExecutor(this);
         }        
     }
 
-    internal class SqlIndexFragementationQueryExecutor : MetadataQueryExecutor
+    internal class SqlIndexFragmentationInfoQueryExecutor : MetadataQueryExecutor
     {
         private const string AverageFragmentationColumnName = "AverageFragmentation";
         private const string PagesColumnName = "Pages";
         private const string DboSchemaName = "dbo";
 
-        public SqlIndexFragementationQueryExecutor(SqlIndexFragmentationInfoQuery sqlIndexFragmentationInfoQuery) : base(sqlIndexFragmentationInfoQuery)
+        public SqlIndexFragmentationInfoQueryExecutor(SqlIndexFragmentationInfoQuery sqlIndexFragmentationInfoQuery) : base(sqlIndexFragmentationInfoQuery)
         {
         }
         
@@ -44,7 +44,7 @@ namespace BrariVan.Deployment.Database.Execution
 
             ICollection<SqlIndexFragmentationInfo> sqlIndexFragmentationInfos = new System.Collections.ObjectModel.Collection<SqlIndexFragmentationInfo>();
 
-            SqlIndexFragmentationInfoQuery sqlIndexFragmentationInfoQuery = (SqlIndexFragmentationInfoQuery)Query;;
+            SqlIndexFragmentationInfoQuery sqlIndexFragmentationInfoQuery = (SqlIndexFragmentationInfoQuery)Query;
 
             Microsoft.SqlServer.Management.Common.ServerConnection serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection((Microsoft.Data.SqlClient.SqlConnection)dbConnection);
             serverConnection.StatementTimeout = 0;
