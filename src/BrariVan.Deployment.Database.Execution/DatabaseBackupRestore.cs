@@ -36,11 +36,11 @@ namespace BrariVan.Deployment.Database.Execution
 
         public static DatabaseBackupRestore Create(DatabaseInfo databaseInfo, DatabaseCredentials administratorDatabaseCredentials)
         {            
-            DatabaseBackupRestore databaseAdministrator;
+            DatabaseBackupRestore databaseBackupRestore;
 
             DatabaseConnectionInfo databaseConnectionInfo = new DatabaseConnectionInfo(databaseInfo, administratorDatabaseCredentials);
-            databaseAdministrator = DatabaseBackupRestore.Create(databaseConnectionInfo);
-            return databaseAdministrator;
+            databaseBackupRestore = DatabaseBackupRestore.Create(databaseConnectionInfo);
+            return databaseBackupRestore;
         }
 
         public static DatabaseBackupRestore Create(DatabaseConnectionInfo databaseConnectionInfo)
@@ -49,11 +49,11 @@ namespace BrariVan.Deployment.Database.Execution
 
             Log.Info("Creating DatabaseAdministrator. TargetDBMS={0}", databaseConnectionInfo.TargetDBMS);
 
-            DatabaseBackupRestore databaseAdministrator = null;
+            DatabaseBackupRestore databaseBackupRestore = null;
             switch (databaseConnectionInfo.DatabaseInfo.DatabaseType)
             {
                 case TargetDBMS.SqlServer2005:
-                    databaseAdministrator = new SqlServerBackupRestore(databaseConnectionInfo);
+                    databaseBackupRestore = new SqlServerBackupRestore(databaseConnectionInfo);
                     break;
 
                 default:
@@ -61,7 +61,7 @@ namespace BrariVan.Deployment.Database.Execution
 
             }
 
-            return databaseAdministrator;
+            return databaseBackupRestore;
         }    
         
         #region Backup

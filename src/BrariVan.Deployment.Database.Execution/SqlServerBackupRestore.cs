@@ -233,10 +233,10 @@ namespace BrariVan.Deployment.Database.Execution
 
             // Copy the backup file from the backup set to a temporary location on the target sql server.
 
-            string sourceBackupFileOnSqlServer = Path.Combine(backupSet.DatabaseDirectory.FullName, localBackupFileName);
+            string sourceBackupFile = Path.Combine(backupSet.DatabaseDirectory.FullName, localBackupFileName);
             string uncPathToSqlServerBackupFile = ConvertSqlServerLocalPathToUnc(localBackupFileNameOnSqlServer, server.Name);
 
-            if (!TryCopyFile(sourceBackupFileOnSqlServer, uncPathToSqlServerBackupFile))
+            if (!TryCopyFile(sourceBackupFile, uncPathToSqlServerBackupFile))
             {
                 // Copy failed - check for an existing backup file on the SQL Server on which to execute the restore.  This
                 // would happen in the case where the database has already been restored and the files have not been moved.
@@ -251,9 +251,7 @@ namespace BrariVan.Deployment.Database.Execution
                 }
                 else
                 {
-                    DeploymentErrorCode deploymentErrorCode = DeploymentErrorCode.BackupFileNotAvailableOnSqlServer;
-
-                    throw new DeploymentException(deploymentErrorCode, sourceBackupFileOnSqlServer,
+                    throw new DeploymentException(DeploymentErrorCode.BackupFileNotAvailableOnSqlServer, sourceBackupFile,
                                                   localBackupFileNameOnSqlServer);
                 }
             }
@@ -529,12 +527,12 @@ namespace BrariVan.Deployment.Database.Execution
                 deploymentScript.DeploymentCommands.Add(deploymentCommand);
 
                 string originalRptSchemaName = BrariVanRptUserName + originalEnvironmentSuffix;
-                string originalSchemaName = BrariVanRptUserName + environmentSuffix;
+                string rptSchemaName = BrariVanRptUserName + environmentSuffix;
                 List<Microsoft.SqlServer.Management.Sdk.Sfc.Urn> urns = new List<Microsoft.SqlServer.Management.Sdk.Sfc.Urn>();
 
                 foreach (View view in database.Views)
                 {
-                    if (view.Schema.Equals(originalSchemaName, StringComparison.CurrentCultureIgnoreCase))
+                    if (view.Schema.Equals(rptSchemaName, StringComparison.CurrentCultureIgnoreCase))
                     {
                         urns.Add(view.Urn);
                     }
@@ -557,7 +555,7 @@ namespace BrariVan.Deployment.Database.Execution
                     {
                         node.Urn.Value = Regex.Replace(node.Urn.Value,
                                                     string.Format(UrnSchemaExpression, originalRptSchemaName),
-                                                    string.Format(UrnSchemaExpression, originalSchemaName),
+                                                    string.Format(UrnSchemaExpression, rptSchemaName),
                                                     RegexOptions.IgnoreCase);
 
                         node.Urn.Value = Regex.Replace(node.Urn.Value,
@@ -572,7 +570,7 @@ namespace BrariVan.Deployment.Database.Execution
                     {
                         View view = (View)sqlSmoObject;
 
-                        if (view.Schema.Equals(originalSchemaName, StringComparison.CurrentCultureIgnoreCase))
+                        if (view.Schema.Equals(rptSchemaName, StringComparison.CurrentCultureIgnoreCase))
                         {
                             StringCollection viewScript = view.Script();
                             StringBuilder stringBuilder = new StringBuilder();
@@ -612,8 +610,8 @@ namespace BrariVan.Deployment.Database.Execution
                 databaseAdministrator.ExecuteNonUpdateDeployment(DatabaseConnectionInfo, DatabaseConnectionInfo, deploymentScript, string.Empty, string.Empty, string.Empty, string.Empty, false);
 
                 var productInfo = databaseAdministrator.ReadProductVersionInfo(false);
-                var artifacNolHistoryXml = SerializationHelper.SerializeToXML(deploymentScript);
-                databaseAdministrator.WriteProductVersionInfo(productInfo, artifacNolHistoryXml);
+                var deploymentLogXml = SerializationHelper.SerializeToXML(deploymentScript);
+                databaseAdministrator.WriteProductVersionInfo(productInfo, deploymentLogXml);
             }
             catch (KeyNotFoundException ex)
             {
@@ -810,7 +808,6 @@ namespace BrariVan.Deployment.Database.Execution
         /// </summary>
         private void CopyFile(string sourceFile, string destinationFile)
         {
-            FileInfo file = new FileInfo(sourceFile);
             string destinationDirectory = Path.GetDirectoryName(destinationFile);
 
             if (!Directory.Exists(destinationDirectory))
@@ -885,8 +882,7 @@ namespace BrariVan.Deployment.Database.Execution
 
         private void HandlePercentComplete(object sender, PercentCompleteEventArgs e)
         {
-            string percent = "Database operation: " + e.Percent + "% complete.";
-            Log.Debug(percent);
+            Log.Debug("Database operation: " + e.Percent + "% complete.");
         }
 
         /// <summary>
