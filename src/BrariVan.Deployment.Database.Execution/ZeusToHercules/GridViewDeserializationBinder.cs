@@ -27,10 +27,10 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
                     typeName = typeName.Replace(OldTypeNamespace, NewTypeNamespace);
                     Utility.Common.Logging.Log.Info("New type name: " + typeName);
                 }
-                AssemblyName assemblyExecuting = new AssemblyName();
-                assemblyExecuting.Name = NewAssemblyNamespace;
-                Assembly tmpAssembly = System.Reflection.Assembly.Load(assemblyExecuting);
-                returnObjType = tmpAssembly.GetType(String.Format("{0}", typeName), false);
+                AssemblyName newAssemblyName = new AssemblyName();
+                newAssemblyName.Name = NewAssemblyNamespace;
+                Assembly newAssembly = Assembly.Load(newAssemblyName);
+                returnObjType = newAssembly.GetType(typeName, false);
             }
             else returnObjType = typeof(object).Assembly.GetType(typeName, false);
 

@@ -62,9 +62,8 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
                     gridviewId = gridview.Key;
                     layout = StringUtility.DecompressText(gridview.Value);
 
-                    XmlDocument doc = new XmlDocument();
-                    doc.PreserveWhitespace = true;
-                    XmlDocument layoutDoc = doc;
+                    XmlDocument layoutDoc = new XmlDocument();
+                    layoutDoc.PreserveWhitespace = true;
                     layoutDoc.LoadXml(layout);
 
                     UpdateUserFormatConditions(layoutDoc);
@@ -99,31 +98,31 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
 
         private void UpdateOriginalLayout(XmlDocument layout)
         {
-            XmlNodeList revNodeList = layout.SelectNodes(OriginalLayoutXPath);
+            XmlNodeList propertyNodes = layout.SelectNodes(OriginalLayoutXPath);
 
-            foreach (XmlNode rev in revNodeList)
+            foreach (XmlNode propertyNode in propertyNodes)
             {
-                var layoutEncodedStr = rev.InnerText.Substring(Base64Value.Length);
+                var layoutEncodedStr = propertyNode.InnerText.Substring(Base64Value.Length);
                 var changedStr = ChangeOriginalLayoutNamespace(layoutEncodedStr);
                 if (layoutEncodedStr == changedStr) Utility.Common.Logging.Log.Info("Original Layout string not changed");
                 else Utility.Common.Logging.Log.Info("Original Layout string changed");
 
-                rev.InnerText = Base64Value + changedStr;
+                propertyNode.InnerText = Base64Value + changedStr;
             }
         }
 
         private void UpdateUserFormatConditions(XmlDocument layout)
         {
-            XmlNodeList revNodeList = layout.SelectNodes(UserFormatConditionsXPath);
+            XmlNodeList propertyNodes = layout.SelectNodes(UserFormatConditionsXPath);
 
-            foreach (XmlNode rev in revNodeList)
+            foreach (XmlNode propertyNode in propertyNodes)
             {
-                var layoutEncodedStr = rev.InnerText.Substring(Base64Value.Length);
+                var layoutEncodedStr = propertyNode.InnerText.Substring(Base64Value.Length);
                 var changedStr = ChangeUserFormatConditionsNamespace(layoutEncodedStr);
                 if (layoutEncodedStr == changedStr) Utility.Common.Logging.Log.Info("User Format string not changed");
                 else Utility.Common.Logging.Log.Info("User Format string changed");
 
-                rev.InnerText = Base64Value + changedStr;
+                propertyNode.InnerText = Base64Value + changedStr;
             }
         }
 
@@ -157,9 +156,9 @@ namespace BrariVan.Deployment.Database.Execution.ZeusToHercules
                         using (MemoryStream stream = new MemoryStream())
                         {
                             binaryformatter.Serialize(stream, originalLayoutCore);
-                            string deserializedString = Convert.ToBase64String(stream.ToArray());
+                            string serializedString = Convert.ToBase64String(stream.ToArray());
                             Utility.Common.Logging.Log.Info("Serialized originalLayoutStream");
-                            return deserializedString;
+                            return serializedString;
                         }
                     }
                     catch (Exception exception)
