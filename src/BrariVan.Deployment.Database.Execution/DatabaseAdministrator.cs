@@ -743,7 +743,7 @@ namespace BrariVan.Deployment.Database.Execution
                 selectDefaultStaffId.CommandText = String.Format("Select Max(ID) from STAF where NAME={0}name", DatabaseParameterPrefix);
                 IDbDataParameter pName = selectDefaultStaffId.CreateParameter();
                 pName.ParameterName = string.Format("{0}name", DatabaseParameterPrefix);
-                pName.Value = (object)defaultTechncianName ?? string.Empty;
+                pName.Value = defaultTechncianName ?? string.Empty;
                 selectDefaultStaffId.Parameters.Add(pName);
                 Log.Debug("Getting default technician staf id for '{0}'", defaultTechncianName);
                 object firstColumn = selectDefaultStaffId.ExecuteScalar();

@@ -66,7 +66,7 @@ namespace BrariVan.Deployment.Database.Execution
         {
             get
             {
-                return "@";
+                return _databaseParameterPrefix;
             }
         }
 
